@@ -14,6 +14,8 @@ namespace NorroRel
 	{
         public static Random Random = new Random();
         public const string Data = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
+		public static string SandboxUrl = "https://sandbox.norrorel.com";
+		public static string SecureUrl = "https://secure.norrorel.com";
 		private Context Context;
 		private string StoreId;
 		private string SignatureKey;
@@ -149,7 +151,7 @@ namespace NorroRel
 
 				if (IsTestMode)
 				{
-					string response = await(await client.PostAsync("https://sandbox.norrorel.com/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
+					string response = await(await client.PostAsync(SandboxUrl + "/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
 					// The plain-text check runs before JSON parsing because this reply is matched
 					// as text, not read as JSON.
 					if(response.Contains("Invalid Store ID"))
@@ -184,7 +186,7 @@ namespace NorroRel
 				}
 				else
 				{
-					string response = await(await client.PostAsync("https://secure.norrorel.com/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
+					string response = await(await client.PostAsync(SecureUrl + "/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
 					if (response.Contains("Invalid Store ID"))
 					{
 						Listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
@@ -285,11 +287,11 @@ namespace NorroRel
 			string fetchUrl = "";
 			if (IsTestMode)
 			{
-				fetchUrl = "https://sandbox.norrorel.com/api/v1/trxcheck/request.php?request_id=" + transactionId + "&store_id=" + this.StoreId + "&signature_key=" + this.SignatureKey + "&type=json";
+				fetchUrl = SandboxUrl + "/api/v1/trxcheck/request.php?request_id=" + transactionId + "&store_id=" + this.StoreId + "&signature_key=" + this.SignatureKey + "&type=json";
 			}
 			else
 			{
-				fetchUrl = "https://secure.norrorel.com/api/v1/trxcheck/request.php?request_id=" + transactionId + "&store_id=" + this.StoreId + "&signature_key=" + this.SignatureKey + "&type=json";
+				fetchUrl = SecureUrl + "/api/v1/trxcheck/request.php?request_id=" + transactionId + "&store_id=" + this.StoreId + "&signature_key=" + this.SignatureKey + "&type=json";
 			}
 
 			Request request = (new Request.Builder()).Url(fetchUrl).Build();

@@ -1,0 +1,12 @@
+using System;
+
+namespace NorroRel
+{
+	public static class DateTimeHelper
+	{
+		public static long CurrentUnixTimeMillis()
+		{
+			return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+		}
+	}
+}

@@ -1,5 +1,4 @@
 // A merchant app that pays for one order through NorroRel, then looks the transaction up.
-// dotnet run --project example [gateway address] [store id] [signature key]
 using System;
 using System.Linq;
 using System.Threading;

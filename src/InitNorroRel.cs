@@ -35,8 +35,8 @@ namespace NorroRel
 		private bool IsTestMode;
 
 		/// <summary>
-		/// Static, so every instance shares these. The constructor resets both to null, so the most
-		/// recently created or called instance decides where results go.
+		/// Static, so every instance shares these. The constructor resets both to null; a request
+		/// keeps the listener it was started with.
 		/// </summary>
 		public static IOnInitListener Listener;
 		public static ITransactionInfoListener TrxListener;
@@ -145,9 +145,10 @@ namespace NorroRel
 		private async void InitGateway()
 		{
 
+			IOnInitListener listener = Listener;
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 
 				if (IsTestMode)
 				{
@@ -156,7 +157,7 @@ namespace NorroRel
 					// as text, not read as JSON.
 					if(response.Contains("Invalid Store ID"))
 					{
-						Listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
+						listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
 						return;
 					}
 					else
@@ -176,11 +177,12 @@ namespace NorroRel
 							Intent.PutExtra("TRX_ID", TrxId);
 							Intent.PutExtra("STORE_ID", StoreId);
 							Intent.PutExtra("SIGNATURE_KEY", SignatureKey);
+							Listener = listener;
 							((Android.App.Activity)Context).StartActivityForResult(Intent, 1000);
 						}
 						catch (JSONException e)
 						{
-                            Listener.OnInitFailure(true, e.Message);
+                            listener.OnInitFailure(true, e.Message);
                         }
 					}
 				}
@@ -189,7 +191,7 @@ namespace NorroRel
 					string response = await(await client.PostAsync(SecureUrl + "/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
 					if (response.Contains("Invalid Store ID"))
 					{
-						Listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
+						listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
 						return;
 					}
 					else
@@ -204,11 +206,12 @@ namespace NorroRel
 							Intent.PutExtra("TRX_ID", TrxId);
 							Intent.PutExtra("STORE_ID", StoreId);
 							Intent.PutExtra("SIGNATURE_KEY", SignatureKey);
+							Listener = listener;
 							((Android.App.Activity)Context).StartActivityForResult(Intent, 1000);
 						}
 						catch (JSONException e)
 						{
-							Listener.OnInitFailure(true, e.Message);
+							listener.OnInitFailure(true, e.Message);
 						}
 					}
 				}
@@ -216,7 +219,7 @@ namespace NorroRel
 			catch (Exception e)
 			{
 				System.Console.WriteLine(e);
-				Listener.OnInitFailure(true, e.Message);
+				listener.OnInitFailure(true, e.Message);
 			}
 			
 		}
@@ -303,6 +306,7 @@ namespace NorroRel
 		private class CallbackAnonymousInnerClass3 : Java.Lang.Object, ICallback
 		{
 			public readonly InitNorroRel OuterInstance;
+			public readonly ITransactionInfoListener TrxListener = InitNorroRel.TrxListener;
 			public CallbackAnonymousInnerClass3(InitNorroRel outerInstance)
 			{
 				OuterInstance = outerInstance;
@@ -343,6 +347,11 @@ namespace NorroRel
 						// call also runs off the UI thread.
 						TrxListener.OnFailure(true, e.Message);
 					}
+				}
+				else
+				{
+					response.Close();
+					TrxListener.OnFailure(true, "Unexpected code " + response.Code());
 				}
 			}
 		}

@@ -1,6 +1,5 @@
-// Stand-in for the parts of Mono.Android that NorroRel calls. Activities run on the calling
-// thread. The WebView stands in for a renderer with a person at it: it prints each page's links
-// numbered and follows the one whose number is read from standard input.
+// Stand-in for the parts of Mono.Android that NorroRel calls; activities run on the calling
+// thread. Its WebView prints each page's links numbered and follows the number read from stdin.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;

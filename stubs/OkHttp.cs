@@ -34,7 +34,7 @@ namespace Square.OkHttp3
 				try
 				{
 					HttpResponseMessage reply = await Http.GetAsync(Request.Address);
-					response.IsSuccessful = reply.IsSuccessStatusCode;
+					response.StatusCode = (int)reply.StatusCode;
 					response.Text = await reply.Content.ReadAsStringAsync();
 				}
 				catch (Exception e)
@@ -68,11 +68,16 @@ namespace Square.OkHttp3
 	/// <summary>Its own body too: Body().String() gives the text.</summary>
 	public class Response
 	{
-		public bool IsSuccessful;
+		public int StatusCode;
+		public bool IsSuccessful => StatusCode / 100 == 2;
 		public string Text;
 
 		public Response Body() => this;
 
 		public string String() => Text;
+
+		public int Code() => StatusCode;
+
+		public void Close() { }
 	}
 }

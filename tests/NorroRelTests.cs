@@ -57,6 +57,7 @@ public class NorroRelTests : IDisposable
 	{
 		Console.SetIn(new StringReader(choice + "\n"));
 		NewPayment(App).InitPgw(App);
+		new InitNorroRel(App, "", "");
 		Assert.Equal("Start 1000", Next());
 		string call = Next();
 		Assert.StartsWith(callback + " ", call);
@@ -75,6 +76,7 @@ public class NorroRelTests : IDisposable
 		norroRel.InitPgw(App);
 		Assert.Equal("Start 1000", Next());
 		norroRel.GetTransactionInfo("ORDER-1001", App);
+		new InitNorroRel(App, "", "");
 		Assert.Contains("\"pay_status\":\"Pending\"", Next());
 	}
 
@@ -102,6 +104,7 @@ public class NorroRelTests : IDisposable
 	public void InitPgwReportsAWrongKeyAndAContextThatIsNotAnActivity()
 	{
 		NewPayment(App, "wrong-key").InitPgw(App);
+		new InitNorroRel(App, "", "");
 		Assert.StartsWith("OnInitFailure Invalid Store ID.", Next());
 		NewPayment(new Context()).InitPgw(App);
 		Assert.Contains("Android.App.Activity", Next());
@@ -132,6 +135,9 @@ public class NorroRelTests : IDisposable
 		Assert.Equal(App.Started.GetStringExtra("TRX_ID"), failed.GetString("tran_id"));
 		Assert.Contains("refused", failed.GetString("error"));
 		Assert.Equal("OnActivityResult 1000", Next());
+		InitNorroRel.SandboxUrl = Address + "/gone";
+		new InitNorroRel(App, "", "").GetTransactionInfo("ORDER-1", App);
+		Assert.StartsWith("OnFailure", Next());
 	}
 
 	// Chooses Pay, then takes the gateway away before the look-up.

@@ -300,14 +300,14 @@ namespace NorroRel
 			Request request = (new Request.Builder()).Url(fetchUrl).Build();
 			// Enqueue returns at once, and OkHttp invokes the callback on its own background
 			// thread rather than the UI thread.
-			client.NewCall(request).Enqueue(new CallbackAnonymousInnerClass3(this));
+			client.NewCall(request).Enqueue(new TransactionInfoCallback(this));
 		}
 
-		private class CallbackAnonymousInnerClass3 : Java.Lang.Object, ICallback
+		private class TransactionInfoCallback : Java.Lang.Object, ICallback
 		{
 			public readonly InitNorroRel OuterInstance;
 			public readonly ITransactionInfoListener TrxListener = InitNorroRel.TrxListener;
-			public CallbackAnonymousInnerClass3(InitNorroRel outerInstance)
+			public TransactionInfoCallback(InitNorroRel outerInstance)
 			{
 				OuterInstance = outerInstance;
 			}

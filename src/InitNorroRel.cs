@@ -152,7 +152,7 @@ namespace NorroRel
 
 				if (IsTestMode)
 				{
-					string response = await(await client.PostAsync(SandboxUrl + "/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
+					string response = await(await client.PostAsync(SandboxUrl + "/index.php", CreateFormContent())).Content.ReadAsStringAsync();
 					// The plain-text check runs before JSON parsing because this reply is matched
 					// as text, not read as JSON.
 					if(response.Contains("Invalid Store ID"))
@@ -188,7 +188,7 @@ namespace NorroRel
 				}
 				else
 				{
-					string response = await(await client.PostAsync(SecureUrl + "/index.php", CreateJsonMap())).Content.ReadAsStringAsync();
+					string response = await(await client.PostAsync(SecureUrl + "/index.php", CreateFormContent())).Content.ReadAsStringAsync();
 					if (response.Contains("Invalid Store ID"))
 					{
 						listener.OnInitFailure(true, "Invalid Store ID. Please check your credentials. Also, did you forget to disable test mode?");
@@ -225,16 +225,15 @@ namespace NorroRel
 		}
 
 		/// <summary>
-		/// The method name says JSON, but the body it builds is form-urlencoded. Only the "type"
-		/// field asks for a JSON reply.
+		/// The body is form-urlencoded; only the "type" field asks for a JSON reply.
 		/// </summary>
-		FormUrlEncodedContent CreateJsonMap()
+		FormUrlEncodedContent CreateFormContent()
 		{
-			FormUrlEncodedContent response = null;
+			FormUrlEncodedContent content = null;
 
 			try
 			{
-				response = new FormUrlEncodedContent(new[]
+				content = new FormUrlEncodedContent(new[]
 				{
 					new KeyValuePair<string, string>("store_id", this.StoreId),
 					new KeyValuePair<string, string>("signature_key", this.SignatureKey),
@@ -261,7 +260,7 @@ namespace NorroRel
 				System.Console.Write(e.StackTrace);
 			}
 
-			return response;
+			return content;
 		}
 
 		public virtual string generate_trx_id()

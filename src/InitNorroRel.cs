@@ -331,8 +331,7 @@ namespace NorroRel
 						{
 							try
 							{
-								JSONObject jsonObject = new JSONObject(myResponse);
-								TrxListener.OnSuccess(jsonObject);
+								TrxListener.OnSuccess(new JSONObject(myResponse));
 							}
 							catch (JSONException e)
 							{

@@ -326,12 +326,12 @@ namespace NorroRel
 					{
 						// The body is read here, on the background thread, before the hop to the
 						// UI thread; the listener then gets the parsed object on the UI thread.
-						string myResponse = response.Body().String();
+						string body = response.Body().String();
 						((Android.App.Activity)OuterInstance.Context).RunOnUiThread(() =>
 						{
 							try
 							{
-								TrxListener.OnSuccess(new JSONObject(myResponse));
+								TrxListener.OnSuccess(new JSONObject(body));
 							}
 							catch (JSONException e)
 							{
